@@ -39,9 +39,8 @@ public class CustomZipRemover : Entity
 
             int middle = level.Bounds.X + level.Bounds.Width / 2;
             bool State = level.Session.GetFlag(Flag);
-            var Entities = base.Scene.Tracker.Entities[CustomZipMover];
 
-            foreach (var entity in Entities)
+            foreach (var entity in Scene.Tracker.Entities[CustomZipMover])
             {
                     // With the flag set, movers left of the room's middle are removed, otherwise
                     // those right of it; one exactly at the middle always stays.
