@@ -38,13 +38,13 @@ public class CustomZipRemover : Entity
         {
 
             int middle = level.Bounds.X + level.Bounds.Width / 2;
-            bool State = level.Session.GetFlag(Flag);
+            bool flagSet = level.Session.GetFlag(Flag);
 
             foreach (var entity in Scene.Tracker.Entities[CustomZipMover])
             {
                     // With the flag set, movers left of the room's middle are removed, otherwise
                     // those right of it; one exactly at the middle always stays.
-                    if(State ? entity.X < middle : entity.X > middle)
+                    if(flagSet ? entity.X < middle : entity.X > middle)
                         entity.RemoveSelf();
             }
         }
